@@ -23,7 +23,7 @@ namespace VelriFen.Setup.Core
                     + preferred.SaveReplay.Label + ".";
             }
 
-            ClipChoices next = preferred.WithSaveReplay(preferred.SaveReplay, makeDefault: true);
+            ClipChoices next = preferred.WithSaveReplay(preferred.SaveReplay, replace: true);
             IniDocument basic = IniFiles.Load(basicIniPath);
             ReplayHotkey.MergeResult merged =
                 ReplayHotkey.Merge(basic.Get("Hotkeys", "ReplayBuffer"), next);

@@ -105,26 +105,20 @@ namespace VelriFen.Setup.Core
                     ? choices.ScreenshotKey
                     : ScreenshotKeys.Default;
 
-                choices = choices.Tune(screenshotEnabled: true, screenshotKey: screenshotKey);
+                choices = choices.Tune(screenshot: true, screenshotKey: screenshotKey);
             }
-
-            // appendUuid is always forced off, whatever was saved.
-            choices = choices.Tune(
-                appendUuid: false);
 
             // Push-to-talk is on only when the existing OBS key writes. Otherwise it is cleared
             // and off, even if the saved state had one.
             if (existingObsPtt is not null && existingObsPtt.Writes)
             {
                 choices = choices.Tune(
-                    micPtt: existingObsPtt,
-                    micPttEnabled: true);
+                    mic: existingObsPtt);
             }
             else
             {
                 choices = choices.Tune(
-                    micPtt: KeyBind.Unset,
-                    micPttEnabled: false);
+                    mic: KeyBind.Unset);
             }
 
             return choices;
