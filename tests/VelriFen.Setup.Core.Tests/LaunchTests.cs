@@ -28,6 +28,25 @@ public class LaunchTests
     }
 
     [Fact]
+    public void ASecondLaunchWakesTheFirstInsteadOfOwning()
+    {
+        var woken = new List<string>();
+        using (var first = InstanceLaunch.Enter(new LaunchChoice(), () => woken.Add("setup"), () => woken.Add("cadence"))!)
+        {
+            Assert.True(first.IsOwner);
+            using var second = InstanceLaunch.Enter(new LaunchChoice { Cadence = true }, () => woken.Add("setup"), () => woken.Add("cadence"))!;
+            Assert.False(second.IsOwner);
+            Assert.True(second.SignaledExisting);
+            // A Windows-startup launch stays quiet.
+            using var quiet = InstanceLaunch.Enter(new LaunchChoice { Startup = true }, () => woken.Add("setup"), () => woken.Add("cadence"))!;
+            Assert.False(quiet.SignaledExisting);
+        }
+        Assert.Equal(new[] { "cadence" }, woken);
+        using var after = InstanceLaunch.Enter(new LaunchChoice(), () => { }, () => { })!;
+        Assert.True(after.IsOwner);
+    }
+
+    [Fact]
     public void LegacyCopyIsSeenByProcessName()
     {
         Assert.True(InstanceLaunch.LegacyCopyIsRunning(name => name == InstanceLaunch.LegacyProcessName));
