@@ -189,14 +189,14 @@ public sealed class LemonSqueezyClient : ILicenseApi
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMilliseconds(TimeoutMilliseconds) };
 
     public LemonReply Activate(string licenseKey, string instanceName) =>
-        Post(LemonLicense.ActivateUrl, new Dictionary<string, string>
+        Post(At(LemonLicense.ActivateUrl), new Dictionary<string, string>
         {
             ["license_key"] = licenseKey,
             ["instance_name"] = instanceName
         });
 
     public LemonReply Validate(string licenseKey, string instanceId) =>
-        Post(LemonLicense.ValidateUrl, new Dictionary<string, string>
+        Post(At(LemonLicense.ValidateUrl), new Dictionary<string, string>
         {
             ["license_key"] = licenseKey,
             ["instance_id"] = instanceId
@@ -211,7 +211,7 @@ public sealed class LemonSqueezyClient : ILicenseApi
         try
         {
             // The reply is discarded, so a rejection or an offline answer goes unreported.
-            Post(LemonLicense.DeactivateUrl, new Dictionary<string, string>
+            Post(At(LemonLicense.DeactivateUrl), new Dictionary<string, string>
             {
                 ["license_key"] = licenseKey,
                 ["instance_id"] = instanceId
@@ -221,6 +221,18 @@ public sealed class LemonSqueezyClient : ILicenseApi
             ex is HttpRequestException or TaskCanceledException or IOException)
         {
         }
+    }
+
+    /// <summary>
+    /// The environment variable that points the three calls at another licence server (a base
+    /// address such as http://127.0.0.1:5057). Unset, the real addresses stand.
+    /// </summary>
+    public const string BaseAddressVariable = "VELRIFEN_LICENSE_BASE";
+
+    private static string At(string url)
+    {
+        var server = Environment.GetEnvironmentVariable(BaseAddressVariable);
+        return string.IsNullOrWhiteSpace(server) ? url : server.TrimEnd('/') + new Uri(url).AbsolutePath;
     }
 
     private static LemonReply Post(string url, Dictionary<string, string> fields)
