@@ -1562,7 +1562,7 @@ public sealed class SetupService
     {
         var log = ReplayWatch.ReadTail(RecorderConfig());
         var buffer = recorderRunning ? ReplayWatch.FromLog(log, settled) : ReplayBufferState.Unknown;
-        return new ClipFace(buffer);
+        return new ClipFace(buffer, _lastProbe.AllowsNvenc ? "" : "The NVENC test failed, so OBS records with x264.", _instantReplayOn);
     }
 
     // Without a probe, the signals are combined here.
