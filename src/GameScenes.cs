@@ -70,14 +70,13 @@ public static class GameScenes
 
     public static RecordingStatus Inspect(string? configRoot)
     {
-        if (!TryRead(configRoot, out var root, out var path, out var error))
-        {
-            return path is null
-                ? new RecordingStatus { Kind = RecordingKind.Unknown, Headline = "Recording: Not checked", Action = "Find OBS first" }
-                : new RecordingStatus { Kind = RecordingKind.Unreadable, Headline = "Recording: The scene collection could not be read", Action = "Match the game window in OBS" };
-        }
-        return Inspect(root);
+        return TryRead(configRoot, out var root, out var path) ? Inspect(root) : NotRead(path);
     }
+
+    /// <summary>Unknown when there is no collection; Unreadable when there is one that does not parse.</summary>
+    private static RecordingStatus NotRead(string? path) => path is null
+        ? new RecordingStatus { Kind = RecordingKind.Unknown, Headline = "Recording: Not checked", Action = "Find OBS first" }
+        : new RecordingStatus { Kind = RecordingKind.Unreadable, Headline = "Recording: The scene collection could not be read", Action = "Match the game window in OBS" };
 
     /// <summary>
     /// Puts a Game Capture in the scene OBS records: the one from another scene when there is
@@ -87,8 +86,7 @@ public static class GameScenes
     {
         if (!TryRead(configRoot, out var root, out var path, out var error))
         {
-            var status = Inspect(configRoot);
-            return new GameSceneResult { Note = "Recording was not changed. " + error, Warning = status.Kind == RecordingKind.Unreadable ? error : null, Status = status };
+            return new GameSceneResult { Note = "Recording was not changed. " + error, Warning = path is null ? null : error, Status = NotRead(path) };
         }
         var before = Inspect(root);
         if (before.Kind == RecordingKind.Matched)
@@ -137,7 +135,7 @@ public static class GameScenes
         }
         if (!TryRead(configRoot, out var root, out var path, out var error))
         {
-            return GameSceneResult.Untouched("The game window was not changed. " + error, Inspect(configRoot));
+            return GameSceneResult.Untouched("The game window was not changed. " + error, NotRead(path));
         }
         var captures = Captures(root).ToList();
         if (captures.Count == 0)
