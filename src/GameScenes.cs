@@ -68,6 +68,20 @@ public static class GameScenes
         File.Move(temp, path, overwrite: true);
     }
 
+    /// <summary>Null when saved; otherwise why not, as a warning.</summary>
+    private static string? TrySave(string path, JsonObject root)
+    {
+        try
+        {
+            Save(path, root);
+            return null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return "The scene collection could not be saved (" + ex.Message + ").";
+        }
+    }
+
     public static RecordingStatus Inspect(string? configRoot)
     {
         return TryRead(configRoot, out var root, out var path) ? Inspect(root) : NotRead(path);
@@ -113,7 +127,10 @@ public static class GameScenes
             ((JsonArray)root["sources"]!).Add(capture);
         }
         AddItem(scene, capture);
-        Save(path, root);
+        if (TrySave(path, root) is { } failed)
+        {
+            return new GameSceneResult { Note = "Recording was not changed.", Warning = failed, Status = before };
+        }
         var after = Inspect(root);
         return new GameSceneResult
         {
@@ -151,7 +168,10 @@ public static class GameScenes
             }
             capture["settings"] = settings;
         }
-        Save(path, root);
+        if (TrySave(path, root) is { } failed)
+        {
+            return GameSceneResult.Untouched("The game window was not changed. " + failed, Inspect(configRoot));
+        }
         return new GameSceneResult { Changed = true, Note = "Game Capture now follows the FiveM window.", Status = Inspect(root) };
     }
 
