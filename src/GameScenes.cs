@@ -267,6 +267,7 @@ public static class GameScenes
 
     private static string? Name(JsonObject? node) => node is null ? null : Text(node, "name");
 
-    private static string? Text(JsonObject node, string key) =>
+    /// <summary>A string member, or null when it is missing or not a string.</summary>
+    internal static string? Text(JsonObject node, string key) =>
         node[key] is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
 }

@@ -81,7 +81,7 @@ namespace VelriFen.Setup.Core
             var changed = 0;
             foreach (var mic in Mics(root))
             {
-                if (mic["push-to-talk"] is not JsonValue on || !on.TryGetValue<bool>(out var enabled) || !enabled) continue;
+                if (!Flag(mic, "push-to-talk")) continue;
                 if (mic["push-to-talk-delay"] is JsonValue delay && delay.TryGetValue<long>(out var ms) && ms == ReleaseDelayMilliseconds) continue;
                 mic["push-to-talk-delay"] = ReleaseDelayMilliseconds;
                 changed++;
@@ -138,8 +138,7 @@ namespace VelriFen.Setup.Core
             var current = hotkeys[HotkeyName] as JsonArray;
             var wanted = KeyBinds.BindingList(clip.MicPtt, clip.MicPttExtra);
             var label = string.Join(" or ", new[] { clip.MicPtt, clip.MicPttExtra }.Where(k => k.Writes).Select(k => k.Label).Distinct());
-            var on = mic["push-to-talk"] is JsonValue flag && flag.TryGetValue<bool>(out var enabled) && enabled;
-            if (on && current is not null && JsonNode.DeepEquals(current, wanted))
+            if (Flag(mic, "push-to-talk") && current is not null && JsonNode.DeepEquals(current, wanted))
             {
                 return MicPttResult.Untouched("Push-to-talk for " + name + " is already " + label + ".");
             }
@@ -168,7 +167,7 @@ namespace VelriFen.Setup.Core
 
         private static IEnumerable<JsonObject> Mics(JsonObject root) =>
             (root["sources"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
-                .Where(source => source["id"] is JsonValue id && id.TryGetValue<string>(out var kind) && kind == "wasapi_input_capture");
+                .Where(source => GameScenes.Text(source, "id") == "wasapi_input_capture");
 
         /// <summary>
         /// The chosen slot (a source's uuid, or its name when it has none), else Mic/Aux, else the
@@ -177,13 +176,12 @@ namespace VelriFen.Setup.Core
         private static JsonObject? Pick(JsonObject root, string? slot)
         {
             var mics = Mics(root).ToList();
-            string? Get(JsonObject mic, string key) => mic[key] is JsonValue v && v.TryGetValue<string>(out var text) ? text : null;
-            return mics.FirstOrDefault(m => slot != null && (Get(m, "uuid") ?? Get(m, "name")) == slot)
-                ?? mics.FirstOrDefault(m => string.Equals(Get(m, "name"), "Mic/Aux", StringComparison.OrdinalIgnoreCase))
+            return mics.FirstOrDefault(m => slot != null && (GameScenes.Text(m, "uuid") ?? GameScenes.Text(m, "name")) == slot)
+                ?? mics.FirstOrDefault(m => string.Equals(GameScenes.Text(m, "name"), "Mic/Aux", StringComparison.OrdinalIgnoreCase))
                 ?? mics.FirstOrDefault();
         }
 
-        private static bool Flag(JsonObject key, string name) =>
-            key[name] is JsonValue value && value.TryGetValue<bool>(out var on) && on;
+        private static bool Flag(JsonObject node, string name) =>
+            node[name] is JsonValue value && value.TryGetValue<bool>(out var on) && on;
     }
 }
