@@ -223,17 +223,16 @@ public sealed class LemonSqueezyClient : ILicenseApi
         }
     }
 
-    /// <summary>
-    /// The environment variable that points the three calls at another licence server (a base
-    /// address such as http://127.0.0.1:5057). Unset, the real addresses stand.
-    /// </summary>
-    public const string BaseAddressVariable = "VELRIFEN_LICENSE_BASE";
+    private readonly string? _server;
 
-    private static string At(string url)
-    {
-        var server = Environment.GetEnvironmentVariable(BaseAddressVariable);
-        return string.IsNullOrWhiteSpace(server) ? url : server.TrimEnd('/') + new Uri(url).AbsolutePath;
-    }
+    /// <summary>
+    /// <paramref name="server"/> is the base address of the licence server the caller names (such
+    /// as http://127.0.0.1:5057); none keeps the real addresses.
+    /// </summary>
+    public LemonSqueezyClient(string? server = null) => _server = server;
+
+    private string At(string url) =>
+        string.IsNullOrWhiteSpace(_server) ? url : _server.TrimEnd('/') + new Uri(url).AbsolutePath;
 
     private static LemonReply Post(string url, Dictionary<string, string> fields)
     {

@@ -41,7 +41,7 @@ public static class SetupLicense
 
     /// <summary>
     /// Validates the saved key with the server. An offline answer keeps the licence only within
-    /// OfflineGrace of the last accepted check; a refusal is written back, so the file no longer
+    /// OfflineGrace of the last accepted check, and never from a check dated after now; a refusal is written back, so the file no longer
     /// reads as active. Startup marks a refusal to be announced.
     /// </summary>
     public static LicenseSnapshot Check(SetupRoots roots, ILicenseApi api, DateTimeOffset now, bool startup)
@@ -53,7 +53,7 @@ public static class SetupLicense
         var reply = api.Validate(record.Key, record.InstanceId);
         if (reply.Offline)
         {
-            if (IsActive(record.Status) && now - record.ValidatedAt <= LicenseBuild.OfflineGrace)
+            if (IsActive(record.Status) && record.ValidatedAt <= now && now - record.ValidatedAt <= LicenseBuild.OfflineGrace)
             {
                 var active = Active(record, "VelriFen Configurator is activated.", announce: false);
                 return With(active, hint: "The license server could not be reached. It is checked again on the next start.");

@@ -1,7 +1,7 @@
 // STAND-IN, not the real service: a local licence server in the shape of Lemon Squeezy's licence
 // API (POST /v1/licenses/activate, /validate, /deactivate, form fields in, JSON out). It refuses
-// every key, so nothing run against it is ever activated. Start it on 127.0.0.1 and point the
-// library at it with VELRIFEN_LICENSE_BASE=http://127.0.0.1:<port>.
+// every key, so nothing run against it is ever activated. It listens on 127.0.0.1; a caller points
+// the library at it with new LemonSqueezyClient("http://127.0.0.1:<port>").
 //
 //   dotnet run --project stubs/LicenseServer -- 5057
 

@@ -5,8 +5,8 @@ using System.Runtime.CompilerServices;
 namespace VelriFen.Setup.Core.Tests;
 
 /// <summary>
-/// Before any test runs, the refusing licence stand-in listens on a free loopback port and
-/// LemonSqueezyClient is pointed at it, so no test reaches the real licence hosts.
+/// Before any test runs, the refusing licence stand-in listens on a free loopback port. Every test
+/// that calls a server builds LemonSqueezyClient with Client(), so none reaches the real licence hosts.
 /// </summary>
 internal static class LicenseServerSetup
 {
@@ -21,6 +21,7 @@ internal static class LicenseServerSetup
         probe.Stop();
         VelriFen.Setup.Stubs.RefusingLicenseServer.Start(port);
         BaseAddress = "http://127.0.0.1:" + port;
-        Environment.SetEnvironmentVariable(LemonSqueezyClient.BaseAddressVariable, BaseAddress);
     }
+
+    public static LemonSqueezyClient Client() => new(BaseAddress);
 }

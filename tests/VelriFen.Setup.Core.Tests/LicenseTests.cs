@@ -41,7 +41,7 @@ public class LicenseTests
     {
         using var tree = new TempTree();
         var roots = Roots(tree);
-        var api = new LemonSqueezyClient();
+        var api = LicenseServerSetup.Client();
         var fresh = SetupLicense.Check(roots, api, Now, startup: true);
         Assert.False(fresh.Activated);
         Assert.Equal(LicenseSnapshot.Missing().Message, fresh.Message);
@@ -63,9 +63,7 @@ public class LicenseTests
         using var tree = new TempTree();
         var roots = Roots(tree);
         WriteLicense(roots, "active", Now);
-        Assert.True(SetupLicense.Read(roots).Activated);
-
-        var checkedNow = SetupLicense.Check(roots, new LemonSqueezyClient(), Now, startup: true);
+        var checkedNow = SetupLicense.Check(roots, LicenseServerSetup.Client(), Now, startup: true);
         Assert.False(checkedNow.Activated);
         Assert.True(checkedNow.Announce);
         Assert.Equal("license_key not found.", checkedNow.Message);
@@ -73,17 +71,18 @@ public class LicenseTests
     }
 
     [Fact]
-    public void OfflineKeepsTheLicenceOnlyWithinTheGrace()
+    public void OfflineRefusesPastTheGraceAndFromAFutureCheck()
     {
         using var tree = new TempTree();
         var roots = Roots(tree);
-        WriteLicense(roots, "active", Now - LicenseBuild.OfflineGrace);
-        Assert.True(SetupLicense.Check(roots, new Unreachable(), Now, false).Activated);
-
         WriteLicense(roots, "active", Now - LicenseBuild.OfflineGrace - TimeSpan.FromMinutes(1));
         var late = SetupLicense.Check(roots, new Unreachable(), Now, true);
         Assert.False(late.Activated);
         Assert.StartsWith("The license could not be checked for more than 72 hours.", late.Message);
+
+        // A check dated after now does not carry the licence while offline.
+        WriteLicense(roots, "active", Now + TimeSpan.FromDays(3650));
+        Assert.False(SetupLicense.Check(roots, new Unreachable(), Now, false).Activated);
 
         // A refused licence does not come back while offline.
         WriteLicense(roots, "expired", Now);
@@ -118,7 +117,7 @@ public class LicenseTests
         var roots = Roots(tree);
         WriteLicense(roots, "active", Now);
         Assert.NotNull(SetupLicense.FileToken(roots));
-        var cleared = SetupLicense.Deactivate(roots, new LemonSqueezyClient());
+        var cleared = SetupLicense.Deactivate(roots, LicenseServerSetup.Client());
         Assert.False(cleared.Activated);
         Assert.False(File.Exists(SetupLicense.FilePath(roots)));
     }

@@ -35,7 +35,7 @@ public class ServiceTests
         public readonly FixedNvencProbe Nvenc = new();
 
         public SetupService Service(bool preview = false) =>
-            new(Obs.Roots, Process, Gpu, Conflicts, () => Noon, Startup, preview: preview, nvenc: Nvenc);
+            new(Obs.Roots, Process, Gpu, Conflicts, () => Noon, Startup, preview: preview, nvenc: Nvenc, licenses: LicenseServerSetup.Client());
 
         public ApplyRequest Request(ClipChoices? clip = null) => new()
         {
