@@ -32,13 +32,10 @@ public enum HealthKind
 public enum KeyChoice
 {
     Unset,
-    F,
-    AltF,
     C,
     V,
     X,
     CapsLock,
-    Mouse,
     F8,
     F9,
     F10,

@@ -13,8 +13,6 @@ public class ShapeTests
         // F10 and Alt+F10 share the key but not the combination.
         Assert.False(altF10.SameCombo(KeyChoice.F10));
         Assert.Same(KeyBind.Unset, KeyBind.From(KeyChoice.Unset));
-        // A choice with no binding writes nothing.
-        Assert.False(KeyBind.From(KeyChoice.Mouse).Writes);
 
         var array = KeyBinds.BindingArray(KeyChoice.F12);
         Assert.Equal("[{\"key\":\"OBS_KEY_F12\"}]", array.ToJsonString());
