@@ -41,8 +41,9 @@ public static class SetupLicense
 
     /// <summary>
     /// Validates the saved key with the server. An offline answer keeps the licence only within
-    /// OfflineGrace of the last accepted check, and never from a check dated after now; a refusal is written back, so the file no longer
-    /// reads as active. Startup marks a refusal to be announced.
+    /// OfflineGrace of the last accepted check, and never from a check dated after now; a refusal
+    /// is written back, so the file no longer reads as active. Startup marks a refusal to be
+    /// announced.
     /// </summary>
     public static LicenseSnapshot Check(SetupRoots roots, ILicenseApi api, DateTimeOffset now, bool startup)
     {
