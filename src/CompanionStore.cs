@@ -78,9 +78,10 @@ public static class CompanionStore
 
                 CopyMissing(folder, target, preferIdentity);
                 var retired = folder + ".migrated";
-                // An existing .migrated folder is never overwritten; if one exists, the legacy
-                // folder stays where it is.
-                if (!Directory.Exists(retired)) Directory.Move(folder, retired);
+                // An existing .migrated folder is never overwritten; the legacy folder takes the
+                // next free numbered name instead, so it is not copied again on the next run.
+                for (var n = 2; Directory.Exists(retired); n++) retired = folder + ".migrated" + n;
+                Directory.Move(folder, retired);
                 moved = true;
             }
             catch

@@ -137,5 +137,14 @@ public class MicTests
         Assert.Contains("setupCompleted", File.ReadAllText(Path.Combine(obs.Roots.CompanionDir, "state.json")));
         Assert.True(File.Exists(Path.Combine(obs.Roots.CompanionDir, "extra.txt")));
         Assert.True(Directory.Exists(Path.Combine(obs.Roots.AppData, "VelriFenSetup.migrated")));
+
+        // Beside an existing .migrated folder, the old configurator's identity is copied once.
+        obs.Tree.File("Users/p/AppData/Roaming/ClipperConfigurator.migrated/state.json", "{}");
+        obs.Tree.File("Users/p/AppData/Roaming/ClipperConfigurator/state.json", "{\"old\":true}");
+        CompanionStore.Migrate(obs.Roots);
+        Assert.Contains("old", File.ReadAllText(Path.Combine(obs.Roots.CompanionDir, "state.json")));
+        File.WriteAllText(Path.Combine(obs.Roots.CompanionDir, "state.json"), "{\"mine\":true}");
+        Assert.False(CompanionStore.Migrate(obs.Roots.AppData));
+        Assert.Contains("mine", File.ReadAllText(Path.Combine(obs.Roots.CompanionDir, "state.json")));
     }
 }
