@@ -25,7 +25,7 @@ public static class LaunchRoute
         // Order matters: --settings wins over everything, then a Windows-startup launch after
         // setup, then the cadence shortcut. A startup launch before setup falls through: Cadence
         // with the shortcut, otherwise Wizard.
-        if (settings) return Kind.Wizard;
+        if (settings) return Kind.Cadence;
         // Windows startup follows the doors already configured, not the old
         // shortcut switch: an installer that predates the quiet-start change
         // may have left the moved cadence shortcut pointing here with the

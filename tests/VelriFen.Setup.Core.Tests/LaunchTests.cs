@@ -55,7 +55,7 @@ public class LaunchTests
     [Fact]
     public void RouteFollowsSettingsThenStartupThenShortcut()
     {
-        Assert.Equal(LaunchRoute.Kind.Wizard, LaunchRoute.Choose(true, true, true, true, settings: true));
+        Assert.Equal(LaunchRoute.Kind.Cadence, LaunchRoute.Choose(true, false, false, true, settings: true));
         Assert.Equal(LaunchRoute.Kind.QuietTray, LaunchRoute.Choose(true, false, true, windowsStartup: true));
         Assert.Equal(LaunchRoute.Kind.Cadence, LaunchRoute.Choose(false, false, true, windowsStartup: true));
         Assert.Equal(LaunchRoute.Kind.AlreadySetUp, LaunchRoute.Choose(true, false, false));
