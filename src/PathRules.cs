@@ -158,7 +158,7 @@ public static class PathRules
         var canonical = Canonical(videosFolder) ?? videosFolder;
 
         // Only a whole path segment named OneDrive, in any case, counts.
-        if (HasSegment(canonical!, "OneDrive"))
+        if (canonical != null && HasSegment(canonical, "OneDrive"))
         {
             notes.Add("Windows is pointing Videos at an OneDrive folder (" + canonical + "). "
                 + "Setup uses that real folder, not a second local Videos path.");

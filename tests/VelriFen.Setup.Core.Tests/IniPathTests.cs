@@ -86,5 +86,6 @@ public class IniPathTests
         Assert.Equal(2, warnings.Count);
         Assert.StartsWith("Windows is pointing Videos at an OneDrive folder", warnings[0]);
         Assert.Empty(PathRules.VideosWarnings(tree.Path("User/Videos"), tree.Path("User")));
+        Assert.Empty(PathRules.VideosWarnings(null, null));
     }
 }
