@@ -113,13 +113,17 @@ public sealed class IniDocument
         var sec = Find(section);
         if (sec == null) return null;
         // Searched from the end, so a key repeated within one section reads as its last value.
-        // Later sections with the same name are not read.
-        for (var i = sec.Entries.Count - 1; i >= 0; i--)
+        // The section Find returns is read first; the other sections with the same name are read
+        // when it lacks the key, as Set finds it there.
+        foreach (var candidate in SectionsNamed(section).OrderBy(other => other != sec))
         {
-            var entry = sec.Entries[i];
-            if (entry.Key != null && entry.Key.Equals(key, StringComparison.OrdinalIgnoreCase))
+            for (var i = candidate.Entries.Count - 1; i >= 0; i--)
             {
-                return entry.Value;
+                var entry = candidate.Entries[i];
+                if (entry.Key != null && entry.Key.Equals(key, StringComparison.OrdinalIgnoreCase))
+                {
+                    return entry.Value;
+                }
             }
         }
         return null;
