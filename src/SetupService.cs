@@ -1039,7 +1039,14 @@ public sealed class SetupService
         watch.Folder = detection.RecordPath;
         watch.AutoFolder = false;
         watch.HasAutoFolderKey = true;
-        watch.Save(_roots);
+        try
+        {
+            watch.Save(_roots);
+        }
+        catch (Exception ex)
+        {
+            return SyncResult.Fail("Could not write Testicle's watch folder: " + ex.Message);
+        }
         if (beforeBytes.Length > 0 && detection.BasicIniPath != null &&
             !beforeBytes.AsSpan().SequenceEqual(File.ReadAllBytes(detection.BasicIniPath)))
         {
@@ -2427,7 +2434,12 @@ public sealed class SetupService
                 {
                     return "The profile or fivem.cfg was not found.";
                 }
-                var message = HealthFixes.RetargetSaveKey(basic, SavedClip.Read(LoadState()), cfg);
+                string message;
+                try { message = HealthFixes.RetargetSaveKey(basic, SavedClip.Read(LoadState()), cfg); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or IniFormatException)
+                {
+                    return "The save key was not changed (" + ex.Message + ").";
+                }
                 Log("health: " + message);
                 return message;
             }
@@ -2443,9 +2455,17 @@ public sealed class SetupService
                     return "The profile was not found.";
                 }
                 var folder = SuggestedClipFolder();
-                // The folder is created before the profile is pointed at it.
-                Directory.CreateDirectory(folder);
-                var got = HealthFixes.PointAtNvidia(basic, folder);
+                string got;
+                try
+                {
+                    // The folder is created before the profile is pointed at it.
+                    Directory.CreateDirectory(folder);
+                    got = HealthFixes.PointAtNvidia(basic, folder);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or IniFormatException)
+                {
+                    return "The save folder was not changed (" + ex.Message + ").";
+                }
                 Log("health: save folder " + got);
                 return "Save folder is now " + folder + ".";
             }
