@@ -69,7 +69,7 @@ public static class InstantReplaySignals
         }
         // Files present but none of them enabled is a real answer: the NVIDIA
         // App has been installed and says the feature is off.
-        return anyFile ? false : (bool?)null;
+        return anyFile ? false : null;
     }
 
     // Settings may be a JSON blob or flat lines, so accept both rather than

@@ -45,7 +45,7 @@ public static class ShadowPlayConfig
         }
 
         // No values, or only unknown names with nothing matching, gives null rather than false.
-        return knowsAboutBuffering ? (bool?)false : null;
+        return knowsAboutBuffering ? false : null;
     }
 
     private static bool IsKnown(string name)
