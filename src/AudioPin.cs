@@ -132,7 +132,7 @@ public static class AudioPin
                 // A device with no reported rate is never called off-rate. With several off-rate
                 // outputs, the detail names only the last one seen. For example, a 44100 Hz output
                 // gives "<name> is 44100 Hz."
-                if (device.Render && device.Hertz is { } hz && hz != 48_000)
+                if (device.Render && device.Hertz is { } hz && hz != AudioRates.ObsDefaultHertz)
                 {
                     outputOffRate = true;
                     outputDetail = (device.Name.Length == 0 ? "Output" : device.Name)

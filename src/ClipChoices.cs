@@ -12,9 +12,6 @@ public sealed class ClipChoices
     /// WithoutMoreEdits fall back to it.
     /// </summary>
     public const string DefaultQuality = "Small";
-    /// <summary>
-    /// Fps starts from the literal 60, not from this constant, so change both together.
-    /// </summary>
     public const int DefaultFps = 60;
 
     /// <summary>
@@ -26,7 +23,7 @@ public sealed class ClipChoices
     /// <summary>
     /// Frame rate for the replay: 30, 60 or 120. Default is 60.
     /// </summary>
-    public int Fps { get; init; } = 60;
+    public int Fps { get; init; } = DefaultFps;
     /// <summary>
     /// Validate accepts only 30, 60, 120, 180 or 300.
     /// </summary>

@@ -434,7 +434,7 @@ namespace VelriFen.Setup.Core
         {
             // A zero or negative OBS rate is read as 48000 Hz for every comparison and message
             // below.
-            int obsHz = shot.ObsHertz > 0 ? shot.ObsHertz : 48000;
+            int obsHz = shot.ObsHertz > 0 ? shot.ObsHertz : AudioRates.ObsDefaultHertz;
             if (shot.Audio.Count == 0)
             {
                 // Not a finding. No WASAPI input is present, so there is nothing to compare.
@@ -522,7 +522,7 @@ namespace VelriFen.Setup.Core
                 string detail = shot.Stability.ObsProcessCount > 1
                     ? shot.Stability.ObsProcessCount.ToString(CultureInfo.InvariantCulture)
                         + " obs64 processes are running."
-                    : "Port " + 4455.ToString(CultureInfo.InvariantCulture)
+                    : "Port " + ObsStability.WebSocketPort.ToString(CultureInfo.InvariantCulture)
                         + " is owned by another process.";
                 return Item(
                     "obs-copies",

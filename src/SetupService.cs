@@ -1731,7 +1731,7 @@ public sealed class SetupService
             }
             // The encoder options file must match too.
             if (!File.Exists(encoderFile) ||
-                File.ReadAllText(encoderFile) != "{\"rate_control\":\"CQP\",\"cqp\":23,\"keyint_sec\":1,\"preset\":\"p5\",\"tune\":\"hq\",\"multipass\":\"qres\",\"profile\":\"high\",\"bf\":2,\"lookahead\":true,\"adaptive_quantization\":true}")
+                File.ReadAllText(encoderFile) != PreciseOutput.EncoderJson)
             {
                 throw new InvalidOperationException("recordEncoder.json did not match.");
             }
@@ -2613,7 +2613,7 @@ public sealed class SetupService
             Hung = hung,
             HungDetail = detail,
             ObsProcessCount = _runtime?.ProcessCount() ?? 0,
-            ForeignPort = _runtime?.ForeignPort(4455) ?? false,
+            ForeignPort = _runtime?.ForeignPort(ObsStability.WebSocketPort) ?? false,
             AudioCrashes = crashes.Audio,
             PluginCrashes = crashes.Plugin,
             OtherCrashes = crashes.Other,
@@ -2646,7 +2646,7 @@ public sealed class SetupService
     {
         if (string.IsNullOrEmpty(basicIni) || !File.Exists(basicIni))
         {
-            return 48_000;
+            return AudioRates.ObsDefaultHertz;
         }
         try
         {
@@ -2657,7 +2657,7 @@ public sealed class SetupService
             }
         }
         catch { }
-        return 48_000;
+        return AudioRates.ObsDefaultHertz;
     }
 
     private List<AudioRateReading> ReadAudio(string? configRoot)

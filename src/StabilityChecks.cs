@@ -68,7 +68,7 @@ public sealed class HealthSnapshot
     public bool SaveListenerBlocked { get; init; }
 
     // Sound
-    public int ObsHertz { get; init; } = 48000;
+    public int ObsHertz { get; init; } = AudioRates.ObsDefaultHertz;
     /// <summary>
     /// Empty by default rather than null, so it can be enumerated without a check.
     /// </summary>
