@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 25: audio.
+// Audio.
 public class AudioTests
 {
     private const string Scene = """

@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 6: backups, through the BackupStore SetupService builds.
+// Backups, through the BackupStore SetupService builds.
 public class BackupTests
 {
     private static readonly DateTimeOffset Noon = new(2026, 12, 14, 12, 0, 0, TimeSpan.Zero);

@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 23: the wizard's clip choices (SuggestedWizard itself is in WizardTests).
+// The wizard's clip choices (SuggestedWizard itself is in WizardTests).
 public class ClipChoiceTests
 {
     [Fact]

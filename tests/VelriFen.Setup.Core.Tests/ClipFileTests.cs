@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 24: clip files.
+// Clip files.
 public class ClipFileTests
 {
     private static ClipTrim.Timing Frames(int count, double fps, int keyEvery)

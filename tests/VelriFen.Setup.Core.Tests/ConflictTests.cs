@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 26: conflicts.
+// Conflicts.
 public class ConflictTests
 {
     [Fact]

@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 30: INI and paths.
+// INI and paths.
 public class IniPathTests
 {
     [Fact]

@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 22: keys.
+// Keys.
 public class KeyTests
 {
     [Fact]

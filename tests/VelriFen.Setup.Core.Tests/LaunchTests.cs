@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 19: launch.
+// Launch.
 public class LaunchTests
 {
     [Fact]

@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 27: licence rules.
+// Licence rules.
 public class LicenseRuleTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 7: the licence, through SetupLicense and the real client against the refusing stand-in.
+// The licence, through SetupLicense and the real client against the refusing stand-in.
 public class LicenseTests
 {
     private static readonly DateTimeOffset Now = new(2026, 12, 14, 12, 0, 0, TimeSpan.Zero);

@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 20: quit and restart.
+// Quit and restart.
 public class QuitTests
 {
     /// <summary>Records every hook call, as the tray would make them.</summary>

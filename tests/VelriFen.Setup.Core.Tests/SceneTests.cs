@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 15 (game window) and job 16 (chime): GameScenes and ClipChime.
+// Game window and chime: GameScenes and ClipChime.
 public class SceneTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace VelriFen.Setup.Core.Tests;
 
-// Jobs 1 to 18: SetupService, created as the example creates it, on a made OBS tree.
+// SetupService, created as the example creates it, on a made OBS tree.
 public class ServiceTests
 {
     private static readonly DateTimeOffset Noon = new(2026, 12, 14, 12, 0, 0, TimeSpan.Zero);
@@ -52,7 +52,6 @@ public class ServiceTests
         public void Dispose() => Obs.Dispose();
     }
 
-    // Job 1
     [Fact]
     public void DetectFindsTheInstalledCopyAndItsProfile()
     {
@@ -100,7 +99,6 @@ public class ServiceTests
         Assert.Equal(DetectionKind.Unreadable, service.Inspect(rig.Obs.Config).Kind);
     }
 
-    // Job 2
     [Fact]
     public void PreviewListsTheChangesAndTheFirstBlockingReason()
     {
@@ -132,7 +130,6 @@ public class ServiceTests
         Assert.Single(noFolder.Warnings);
     }
 
-    // Jobs 3 and 4
     [Fact]
     public void ApplyAndSyncAreRefusedWithoutALicence()
     {
@@ -162,7 +159,6 @@ public class ServiceTests
         Assert.Equal("preview", preview.ResyncWatchFolder().Code);
     }
 
-    // Job 5
     [Fact]
     public void ReadMatchGradesTheFolders()
     {
@@ -188,7 +184,6 @@ public class ServiceTests
         Assert.Equal(MatchLevel.Red, service.ReadMatch().Level);
     }
 
-    // Job 6
     [Fact]
     public void RestoreLatestPutsTheNewestBackupBackAndTakesTheChimeOut()
     {
@@ -218,7 +213,6 @@ public class ServiceTests
         Assert.Contains("restore failed nope", rig.Log);
     }
 
-    // Job 7
     [Fact]
     public void LicenceGoesThroughTheRefusingServer()
     {
@@ -238,7 +232,6 @@ public class ServiceTests
         Assert.DoesNotContain("license saved", rig.Log);
     }
 
-    // Job 8
     [Fact]
     public void StartupEntryFollowsTheRecordedChoice()
     {
@@ -258,7 +251,6 @@ public class ServiceTests
         Assert.Equal(4, rig.Startup.Calls);
     }
 
-    // Job 9
     [Fact]
     public void StateRemembersTheChoicesAndTheFinishedSetup()
     {
@@ -278,7 +270,6 @@ public class ServiceTests
         Assert.False(service.LoadState().SetupCompleted);
     }
 
-    // Job 10
     [Fact]
     public void CheckEncoderSwitchesAFailedNvencProfileToX264()
     {
@@ -300,7 +291,6 @@ public class ServiceTests
         Assert.Equal(default, rig.Service(preview: true).CheckEncoder(false));
     }
 
-    // Job 11
     [Fact]
     public void LookAtClipsReadsTheBufferFromTheLog()
     {
@@ -316,7 +306,6 @@ public class ServiceTests
         Assert.Equal("The NVENC test failed, so OBS records with x264.", face.EncoderNote);
     }
 
-    // Job 12
     [Fact]
     public void SaveHotkeyIsHeldAndPutBack()
     {
@@ -348,7 +337,6 @@ public class ServiceTests
         Assert.False(File.Exists(Path.Combine(rig.Obs.Roots.CompanionDir, SaveListener.BackupFileName)));
     }
 
-    // Job 13
     [Fact]
     public void ScreenshotPlanUsesTheGameSourceAndTheSavedCanvas()
     {
@@ -368,7 +356,6 @@ public class ServiceTests
         Assert.StartsWith(Path.Combine(rig.Obs.Roots.Videos, "NVIDIA", "FiveM"), rig.Service().PlanScreenshot().FilePath);
     }
 
-    // Job 14
     [Fact]
     public void HealthReportsAndFixes()
     {
@@ -416,7 +403,6 @@ public class ServiceTests
         }
     }
 
-    // Job 15
     [Fact]
     public void RematchGameSetsTheFiveMWindowWhileObsIsClosed()
     {
@@ -435,7 +421,6 @@ public class ServiceTests
         Assert.Equal("Preview only. The game window was not changed.", rig.Service(preview: true).RematchGame());
     }
 
-    // Job 16
     [Fact]
     public void ChimeChoiceIsStoredAndItsFilesChecked()
     {
@@ -458,7 +443,6 @@ public class ServiceTests
         Assert.Same(status, service.ChimePaths);
     }
 
-    // Job 17
     [Fact]
     public void DockLayoutIsSnapshottedAndPutBackWhileObsIsClosed()
     {
@@ -479,7 +463,6 @@ public class ServiceTests
         Assert.Contains("dock: restored DockState", rig.Log);
     }
 
-    // Job 18
     [Fact]
     public void ChoicesAreReadBackWithTheirDefaults()
     {

@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 29: the second recorder.
+// The second recorder.
 public class TesticleTests
 {
     [Fact]

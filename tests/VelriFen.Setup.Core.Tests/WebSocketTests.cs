@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 21: OBS WebSocket.
+// OBS WebSocket.
 public class WebSocketTests
 {
     [Fact]

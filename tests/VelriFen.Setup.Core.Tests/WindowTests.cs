@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 28: window and overlay.
+// Window and overlay.
 public class WindowTests
 {
     [Fact]

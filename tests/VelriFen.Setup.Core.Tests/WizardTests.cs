@@ -1,6 +1,6 @@
 namespace VelriFen.Setup.Core.Tests;
 
-// Job 23: the suggested-settings page.
+// The suggested-settings page.
 public class WizardTests
 {
     [Fact]
