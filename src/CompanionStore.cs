@@ -169,11 +169,11 @@ public static class CompanionStore
         {
             var relative = Path.GetRelativePath(source, file);
             var target = Path.Combine(dest, relative);
-            var base_ = Path.GetFileName(file);
+            var name = Path.GetFileName(file);
             // The match is on the file name at any depth, not only at the top of the folder.
             var overwrite = preferIdentity
-                && (base_.Equals("state.json", StringComparison.OrdinalIgnoreCase)
-                    || base_.Equals("license.json", StringComparison.OrdinalIgnoreCase));
+                && (name.Equals("state.json", StringComparison.OrdinalIgnoreCase)
+                    || name.Equals("license.json", StringComparison.OrdinalIgnoreCase));
             if (File.Exists(target) && !overwrite) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // overwrite is false only when the target is absent, so this never replaces a file

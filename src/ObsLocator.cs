@@ -435,9 +435,8 @@ public sealed class ObsLocator
         // At the top of a path GetDirectoryName gives null and the value carries up unchanged, so
         // the result is never null.
         string dir = Path.GetDirectoryName(exePath) ?? exePath;     // bin\64bit
-        string up1 = Path.GetDirectoryName(dir) ?? dir;             // bin
-        string up2 = Path.GetDirectoryName(up1) ?? up1;             // the installed copy's folder
-        return up2;
+        string bin = Path.GetDirectoryName(dir) ?? dir;             // bin
+        return Path.GetDirectoryName(bin) ?? bin;                   // the installed copy's folder
     }
 
     public static string PortableConfigRoot(string exePath) =>

@@ -969,7 +969,7 @@ public sealed class SetupService
         // The files are read again after the save, so the result reflects what is on disk and not
         // what was intended.
         var status = MatchFile(basicIniPath);
-        var license1 = License();
+        var license = License();
         Log("synced watch folder backup " + syncBackup);
         // Success needs matching paths, an existing folder and replay on. Any of them missing
         // returns a verify-failed code.
@@ -987,7 +987,7 @@ public sealed class SetupService
             OutputPath = target,
             BackupId = syncBackup,
             Level = status.Level,
-            License = license1,
+            License = license,
             Code = ok ? null : "verify-failed",
         };
     }
@@ -2304,7 +2304,7 @@ public sealed class SetupService
         // Bound: FiveM already uses the save key. Free alternative: the key the preference would
         // pick is not bound.
         var bound = fiveMCfg != null && saveKey.Writes && FiveMBinds.IsBound(fiveMCfg, saveKey.ObsKey);
-        var fiveMfree = bound && FiveMBinds.Prefer(choices, fiveMCfg).SaveReplay.Writes &&
+        var fiveMFree = bound && FiveMBinds.Prefer(choices, fiveMCfg).SaveReplay.Writes &&
                         !FiveMBinds.IsBound(fiveMCfg!, FiveMBinds.Prefer(choices, fiveMCfg).SaveReplay.ObsKey);
         var recorderRunning = _process.IsRecorderRunning();
         var obsConfig = RecorderConfig();
@@ -2335,7 +2335,7 @@ public sealed class SetupService
             SaveKeyLabel = saveKey.Writes ? saveKey.Label : null,
             SaveKeyToken = saveKey.Writes ? saveKey.ObsKey : null,
             SaveKeyBoundInFiveM = bound,
-            SaveKeyHasFreeAlternative = fiveMfree,
+            SaveKeyHasFreeAlternative = fiveMFree,
             ObsRunning = recorderRunning,
             SafeModeSentinel = safeMode,
             ReplayRunning = replayRunning,
