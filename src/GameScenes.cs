@@ -217,7 +217,7 @@ public static class GameScenes
         ? new JsonObject { ["capture_mode"] = "any_fullscreen" }
         : new JsonObject { ["capture_mode"] = "window", ["window"] = FiveMCapture.WindowClassSetting, ["priority"] = FiveMCapture.ClassPriority };
 
-    private static IEnumerable<JsonObject> Sources(JsonObject root) =>
+    internal static IEnumerable<JsonObject> Sources(JsonObject root) =>
         (root["sources"] as JsonArray ?? new JsonArray()).OfType<JsonObject>();
 
     private static IEnumerable<JsonObject> Scenes(JsonObject root) => Sources(root).Where(s => Text(s, "id") == "scene");

@@ -166,8 +166,7 @@ namespace VelriFen.Setup.Core
         }
 
         private static IEnumerable<JsonObject> Mics(JsonObject root) =>
-            (root["sources"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
-                .Where(source => GameScenes.Text(source, "id") == "wasapi_input_capture");
+            GameScenes.Sources(root).Where(source => GameScenes.Text(source, "id") == "wasapi_input_capture");
 
         /// <summary>
         /// The chosen slot (a source's uuid, or its name when it has none), else Mic/Aux, else the
