@@ -176,10 +176,11 @@ public sealed class BackupStore
     private BackupManifest Write(string reason, string? sourceRoot, List<string> files)
     {
         var now = _clock().ToUniversalTime();
-        var id = now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
+        var stamp = now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
+        var id = stamp;
         for (var n = 2; Directory.Exists(Path.Combine(Folder, id)); n++)
         {
-            id = now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + n.ToString("00", CultureInfo.InvariantCulture);
+            id = stamp + "-" + n.ToString("00", CultureInfo.InvariantCulture);
         }
         var manifest = new BackupManifest
         {
